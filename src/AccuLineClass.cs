@@ -75,7 +75,7 @@ namespace AccuLine
 				}
 			}
 
-			string installDir = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\Northwind" + @"\AccuLine";
+			string installDir = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\Northwind\AccuLine";
 
 			// Any single missing file or folder returns -2, with no way to tell which one is
 			// missing.
